@@ -3,6 +3,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.Marshalling;
 using System.Threading;
+using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using Windows.Graphics.Capture;
@@ -87,6 +88,68 @@ public sealed partial class WgcScreenCapture : IScreenCapture
     public int Width { get; }
     public int Height { get; }
     public string BackendName => "WGC/Direct3D11";
+
+    /// <summary>
+    /// Starts capturing the primary monitor through a Direct3D11 device on the DXGI adapter at
+    /// <paramref name="adapterIndex"/> (0 is the first).
+    /// </summary>
+    /// <exception cref="NotSupportedException">Graphics Capture is not available on this system.</exception>
+    public WgcScreenCapture(int adapterIndex)
+    {
+        if (!IsSupportedOnThisSystem())
+        {
+            throw new NotSupportedException("Windows.Graphics.Capture is not supported on this system.");
+        }
+
+        TryDisableBorderRequirementOnlyIfPolicyDemands();
+        try
+        {
+            using (var factory = DXGI.CreateDXGIFactory1<IDXGIFactory1>())
+            {
+                factory.EnumAdapters1((uint)adapterIndex, out var adapter).CheckError();
+                using (adapter)
+                {
+                    _device = CreateDevice(adapter);
+                }
+            }
+
+            _context = _device.ImmediateContext;
+
+            using (var dxgiDevice = _device.QueryInterface<IDXGIDevice>())
+            {
+                Marshal.ThrowExceptionForHR(CreateDirect3D11DeviceFromDXGIDevice(dxgiDevice.NativePointer, out var inspectable));
+                try
+                {
+                    // FromAbi takes its own reference, as in CreateItemForMonitor.
+                    _rtDevice = MarshalInterface<IDirect3DDevice>.FromAbi(inspectable);
+                }
+                finally
+                {
+                    Marshal.Release(inspectable);
+                }
+            }
+
+            _item = CreateItemForMonitor(GetPrimaryMonitor());
+            var size = _item.Size;
+            Width = size.Width;
+            Height = size.Height;
+
+            // Free-threaded, so frames are pulled by CaptureInto on any thread instead of being
+            // raised on a dispatcher this process does not run.
+            _framePool = Direct3D11CaptureFramePool.CreateFreeThreaded(_rtDevice, DirectXPixelFormat.B8G8R8A8UIntNormalized, 2, size);
+            _session = _framePool.CreateCaptureSession(_item);
+            _session.StartCapture();
+
+            _staging = CreateStagingTexture(_device, Width, Height);
+            _frameBuffer = new byte[Width * Height * 4];
+        }
+        catch
+        {
+            // Releases whatever was created before the failing step.
+            Dispose();
+            throw;
+        }
+    }
 
     /// <summary>
     /// True when the current OS supports Graphics Capture (agent-side fallback check).
@@ -258,40 +321,76 @@ public sealed partial class WgcScreenCapture : IScreenCapture
                 // staging texture first and that copy is mapped.
                 context.CopyResource(staging, sourceTexture);
 
-                var mapped = context.Map(staging, 0, Vortice.Direct3D11.MapMode.Read);
-                try
-                {
-                    var rowBytes = Width * 4;
-                    // Drivers may pad each row; when RowPitch equals the packed width the whole
-                    // image is copied in one block, otherwise row by row, dropping the padding.
-                    if ((int)mapped.RowPitch == rowBytes)
-                    {
-                        Marshal.Copy(mapped.DataPointer, fallbackBuffer, 0, rowBytes * Height);
-                    }
-                    else
-                    {
-                        for (int y = 0; y < Height; y++)
-                        {
-                            Marshal.Copy(
-                                mapped.DataPointer + (int)(y * mapped.RowPitch),
-                                fallbackBuffer,
-                                y * rowBytes,
-                                rowBytes);
-                        }
-                    }
-                }
-                finally
-                {
-                    // Unmap runs even if a copy throws, so the staging texture is never left
-                    // mapped for the next call.
-                    context.Unmap(staging, 0);
-                }
+                CopyStagingInto(context, staging, fallbackBuffer, Width, Height);
             }
 
             // Set only after a full copy, so a format error or failed map on the first frame keeps
             // the first-frame wait in force.
             _hasReceivedFrame = true;
             System.Buffer.BlockCopy(fallbackBuffer, 0, destination, 0, required);
+        }
+    }
+
+    /// <summary>
+    /// A Direct3D11 device on <paramref name="adapter"/>, with BGRA support: both backends hand
+    /// over BGRA surfaces, which a device without it cannot copy.
+    /// </summary>
+    internal static ID3D11Device CreateDevice(IDXGIAdapter adapter)
+    {
+        D3D11.D3D11CreateDevice(adapter, DriverType.Unknown, DeviceCreationFlags.BgraSupport,
+            [FeatureLevel.Level_11_0, FeatureLevel.Level_10_1, FeatureLevel.Level_10_0], out var device).CheckError();
+        return device!;
+    }
+
+    /// <summary>
+    /// A BGRA texture of the frame's size that the CPU can map and read.
+    /// </summary>
+    internal static ID3D11Texture2D CreateStagingTexture(ID3D11Device device, int width, int height) =>
+        device.CreateTexture2D(new Texture2DDescription
+        {
+            Width = (uint)width,
+            Height = (uint)height,
+            MipLevels = 1,
+            ArraySize = 1,
+            Format = Format.B8G8R8A8_UNorm,
+            SampleDescription = new SampleDescription(1, 0),
+            Usage = ResourceUsage.Staging,
+            CPUAccessFlags = CpuAccessFlags.Read,
+        });
+
+    /// <summary>
+    /// Maps <paramref name="staging"/> and copies it into <paramref name="frameBuffer"/> as packed
+    /// BGRA rows of <paramref name="width"/> pixels.
+    /// </summary>
+    internal static void CopyStagingInto(ID3D11DeviceContext context, ID3D11Texture2D staging, byte[] frameBuffer, int width, int height)
+    {
+        var mapped = context.Map(staging, 0, Vortice.Direct3D11.MapMode.Read);
+        try
+        {
+            var rowBytes = width * 4;
+            // Drivers may pad each row; when RowPitch equals the packed width the whole
+            // image is copied in one block, otherwise row by row, dropping the padding.
+            if ((int)mapped.RowPitch == rowBytes)
+            {
+                Marshal.Copy(mapped.DataPointer, frameBuffer, 0, rowBytes * height);
+            }
+            else
+            {
+                for (int y = 0; y < height; y++)
+                {
+                    Marshal.Copy(
+                        mapped.DataPointer + (int)(y * mapped.RowPitch),
+                        frameBuffer,
+                        y * rowBytes,
+                        rowBytes);
+                }
+            }
+        }
+        finally
+        {
+            // Unmap runs even if a copy throws, so the staging texture is never left
+            // mapped for the next call.
+            context.Unmap(staging, 0);
         }
     }
 
@@ -322,8 +421,8 @@ public sealed partial class WgcScreenCapture : IScreenCapture
     /// </summary>
     private static ID3D11Texture2D GetTextureFromSurface(IDirect3DSurface surface)
     {
-        // FromManaged with takeRef returns an owned reference, released below.
-        var surfaceIUnknown = MarshalInspectable<IDirect3DSurface>.FromManaged(surface, takeRef: true);
+        // FromManaged returns an owned reference, released below.
+        var surfaceIUnknown = MarshalInspectable<IDirect3DSurface>.FromManaged(surface);
         if (surfaceIUnknown == nint.Zero)
         {
             throw new InvalidOperationException("The capture frame surface has no underlying COM object.");
@@ -345,7 +444,7 @@ public sealed partial class WgcScreenCapture : IScreenCapture
         }
         finally
         {
-            // Balances the reference taken by FromManaged with takeRef; the texture wrapper keeps
+            // Balances the reference returned by FromManaged; the texture wrapper keeps
             // its own reference from GetInterface.
             Marshal.Release(surfaceIUnknown);
         }
