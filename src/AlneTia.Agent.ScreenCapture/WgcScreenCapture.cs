@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.Marshalling;
 using System.Threading;
@@ -485,18 +484,13 @@ public sealed partial class WgcScreenCapture : IScreenCapture
             _framePool = null;
             _item = null;
 
-            // The WinRT device is reached through IDisposable, and failures from it are swallowed
-            // like the session and pool.
-            IDisposable? rtDevice = _rtDevice;
-            if (rtDevice is not null)
+            // Failures from the WinRT device are swallowed like the session and pool.
+            try
             {
-                try
-                {
-                    rtDevice.Dispose();
-                }
-                catch
-                {
-                }
+                _rtDevice?.Dispose();
+            }
+            catch
+            {
             }
 
             _rtDevice = null;
