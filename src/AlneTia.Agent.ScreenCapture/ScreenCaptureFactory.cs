@@ -73,11 +73,11 @@ public static class ScreenCaptureFactory
 
         // Order is priority: the first backend that starts and yields a plausible frame wins, and
         // later backends are never constructed.
-        if (TryBackend("WGC/Direct3D11", () => new WgcScreenCapture(0), attempts, out var captureWinner))
+        if (TryBackend("WGC/Direct3D11", () => new WgcScreenCapture(0), attempts, out var wgcWinner))
         {
             // The winner is non-null whenever TryBackend returns true, so the null-forgiving
             // operator only silences the out-parameter's nullable type.
-            return new(captureWinner!, attempts);
+            return new(wgcWinner!, attempts);
         }
 
         if (TryBackend("DXGI/DesktopDuplication", () => new DxgiDuplicationScreenCapture(0), attempts, out var dxgiWinner))

@@ -177,10 +177,10 @@ public sealed class GuardEnrollmentSeeder
 
         // A non-object "Agent" node makes AsObject throw. That failure surfaces in SeedOnce's
         // catch as Failed.
-        var root = JsonNode.Parse(File.ReadAllText(_settingsPath))?["Agent"]?.AsObject();
-        var baseUrl = root?["ApiBase"]?.GetValue<string>();
-        var id = root?["VmId"]?.GetValue<string>();
-        var key = root?["AgentKey"]?.GetValue<string>();
+        var agentSection = JsonNode.Parse(File.ReadAllText(_settingsPath))?["Agent"]?.AsObject();
+        var baseUrl = agentSection?["ApiBase"]?.GetValue<string>();
+        var id = agentSection?["VmId"]?.GetValue<string>();
+        var key = agentSection?["AgentKey"]?.GetValue<string>();
         if (string.IsNullOrWhiteSpace(baseUrl) || string.IsNullOrWhiteSpace(id) || string.IsNullOrWhiteSpace(key))
         {
             return false;
